@@ -46,11 +46,11 @@ namespace LookerPreInstallationTool
                     string errMsg = string.Empty;
                     if (ex is ArgumentException)
                     {
-                        errMsg = string.Format(StringResources.CertNotFound, certInput);
+                        errMsg = string.Format(StringResources.CertNotFound, certInput, StoreName.My);
                     }
                     else if (ex is MultipleCertificatesException)
                     {
-                        errMsg = string.Format(StringResources.MultipleCerts, certInput);
+                        errMsg = string.Format(StringResources.MultipleCerts, certInput, StoreName.My);
                     }
                     // Other exception types leave errMsg empty, so only the generic failure line
                     // is useful to the user.

@@ -134,7 +134,7 @@ namespace LookerPreInstallationTool
                 CommandLineUtils.WriteLineInColor(StringResources.LookerContainerRestartFailedMsg, ConsoleColor.Red);
             }
 
-            if (!File.Exists(Path.Combine(backupPath, "workdir.tar ")) || !File.Exists(Path.Combine(backupPath, "lookerfiles.tar ")))
+            if (!File.Exists(Path.Combine(backupPath, "workdir.tar")) || !File.Exists(Path.Combine(backupPath, "lookerfiles.tar")))
             {
                 _logger.Log(StringResources.LookerVolumesBackupFailedMsg, Severity.Debug);
                 CommandLineUtils.WriteLineInColor(StringResources.LookerVolumesBackupFailedMsg, ConsoleColor.Red);

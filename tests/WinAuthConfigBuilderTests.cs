@@ -1,0 +1,69 @@
+using System.Diagnostics;
+
+using LookerPreInstallationTool.Localization;
+
+using Xunit;
+
+namespace LookerPreInstallationTool.Tests
+{
+    /// <summary>
+    /// Runs against the KDC that tests/run.sh starts: realm LOCALHOST, with one test user.
+    /// </summary>
+    public class WinAuthConfigBuilderTests
+    {
+        private const string Username = "testuser";
+        private const string Password = "Test-Passw0rd";
+
+        [Fact]
+        public void GoodCredentialsLeaveKrb5ConfAndAKeytabThatKinitAccepts()
+        {
+            var outputPath = TestHelpers.NewTempFolder();
+            var builder = new WinAuthConfigBuilder(TestHelpers.Logger, outputPath);
+            var result = false;
+            var errorMessage = string.Empty;
+
+            // The empty domain is asked for again.
+            var printed = TestHelpers.WithConsole(new[] { "db.invalid", "insights", "", "localhost", Username, Password }, () =>
+            {
+                builder.GetAndCheckWinAuthConfigInput();
+                result = builder.ValidateAndExportKerberosFiles(out errorMessage);
+            });
+
+            Assert.True(result, errorMessage);
+            Assert.Contains(StringResources.WinAuthDbDomainValidationFailedMsg, printed);
+            Assert.Contains("default_realm = LOCALHOST", File.ReadAllText(Path.Combine(outputPath, "krb5.conf")));
+            var kinit = new ProcessStartInfo("kinit", new[] { "-k", "-t", Path.Combine(outputPath, "krb5.keytab"), $"{Username}@LOCALHOST" })
+            {
+                Environment =
+                {
+                    ["KRB5_CONFIG"] = Path.Combine(outputPath, "krb5.conf"),
+                    ["KRB5CCNAME"] = $"FILE:{Path.Combine(outputPath, "ccache")}"
+                }
+            };
+            using var process = Process.Start(kinit)!;
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+            Directory.Delete(outputPath, true);
+        }
+
+        [Fact]
+        public void WrongPasswordFailsTheCredentialCheckAndWritesNothing()
+        {
+            var outputPath = TestHelpers.NewTempFolder();
+            var builder = new WinAuthConfigBuilder(TestHelpers.Logger, outputPath);
+            var result = true;
+            var errorMessage = string.Empty;
+
+            TestHelpers.WithConsole(new[] { "localhost", "insights", "localhost", Username, "wrong-password" }, () =>
+            {
+                builder.GetAndCheckWinAuthConfigInput();
+                result = builder.ValidateAndExportKerberosFiles(out errorMessage);
+            });
+
+            Assert.False(result);
+            Assert.Equal(StringResources.WinAuthUnableToValidateCredentialsMsg, errorMessage);
+            Assert.Empty(Directory.GetFileSystemEntries(outputPath));
+            Directory.Delete(outputPath);
+        }
+    }
+}
