@@ -25,10 +25,12 @@ namespace InstallerCommon.Utils
 
             using var store = new X509Store(name, location);
             store.Open(OpenFlags.ReadOnly);
-            var found = store.Certificates.Find(X509FindType.FindByThumbprint, input, false);
+            // Each read of store.Certificates loads the whole store again.
+            var certificates = store.Certificates;
+            var found = certificates.Find(X509FindType.FindByThumbprint, input, false);
             if (found.Count == 0)
             {
-                found = store.Certificates.Find(X509FindType.FindBySubjectName, input, false);
+                found = certificates.Find(X509FindType.FindBySubjectName, input, false);
             }
 
             if (found.Count == 0)
