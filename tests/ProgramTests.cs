@@ -39,6 +39,7 @@ namespace LookerPreInstallationTool.Tests
             Assert.False(Directory.Exists(workFolder));
 
             using var zip = ZipFile.Read(zipPath);
+            Assert.Equal(EncryptionAlgorithm.WinZipAes256, zip["insights/LOOKER_ENV"].Encryption);
             Assert.Throws<BadPasswordException>(() => zip["insights/LOOKER_ENV"].Extract(Stream.Null));
             var environment = new MemoryStream();
             zip["insights/LOOKER_ENV"].ExtractWithPassword(environment, "pa'ss");

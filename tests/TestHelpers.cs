@@ -14,9 +14,12 @@ namespace LookerPreInstallationTool.Tests
     {
         public static readonly ICommandLineLogger Logger = new CommandLineLogger(false, "LookerPreInstallationTool.Tests");
 
+        /// <summary>
+        /// The name has a space, as the paths under many Windows user profiles do.
+        /// </summary>
         public static string NewTempFolder()
         {
-            return Directory.CreateTempSubdirectory("looker-tests-").FullName;
+            return Directory.CreateTempSubdirectory("looker tests ").FullName;
         }
 
         /// <summary>

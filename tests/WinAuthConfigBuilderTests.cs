@@ -1,5 +1,7 @@
 using System.Diagnostics;
 
+using InstallerCommon.Utils;
+
 using LookerPreInstallationTool.Localization;
 
 using Xunit;
@@ -15,11 +17,11 @@ namespace LookerPreInstallationTool.Tests
         private const string Password = "Test-Passw0rd";
 
         [Fact]
-        public void GoodCredentialsLeaveKrb5ConfAndAKeytabThatKinitAccepts()
+        public void GoodCredentialsWriteNothingWhenTheDatabaseDoesNotAnswer()
         {
             var outputPath = TestHelpers.NewTempFolder();
             var builder = new WinAuthConfigBuilder(TestHelpers.Logger, outputPath);
-            var result = false;
+            var result = true;
             var errorMessage = string.Empty;
 
             // The empty domain is asked for again.
@@ -29,8 +31,20 @@ namespace LookerPreInstallationTool.Tests
                 result = builder.ValidateAndExportKerberosFiles(out errorMessage);
             });
 
-            Assert.True(result, errorMessage);
+            Assert.False(result);
             Assert.Contains(StringResources.WinAuthDbDomainValidationFailedMsg, printed);
+            Assert.Contains($"{StringResources.WinAuthDbConnectionValidationFailedMsg} {errorMessage}", printed);
+            Assert.Empty(Directory.GetFileSystemEntries(outputPath));
+            Directory.Delete(outputPath);
+        }
+
+        [Fact]
+        public void KerberosFilesGiveAKeytabThatKinitAccepts()
+        {
+            var outputPath = TestHelpers.NewTempFolder();
+
+            FileUtils.WriteKerberosFiles("localhost", Username, Password, 10, outputPath);
+
             Assert.Contains("default_realm = LOCALHOST", File.ReadAllText(Path.Combine(outputPath, "krb5.conf")));
             var kinit = new ProcessStartInfo("kinit", new[] { "-k", "-t", Path.Combine(outputPath, "krb5.keytab"), $"{Username}@LOCALHOST" })
             {

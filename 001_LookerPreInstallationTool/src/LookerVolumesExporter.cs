@@ -119,8 +119,8 @@ namespace LookerPreInstallationTool
 
             // The lock file is excluded so a restore does not find a stale lock. --absolute-names
             // keeps the /app and /mnt paths in the tar.
-            string cmd = $"docker run --rm --platform linux --volumes-from looker-container -v {backupPath}:/backup {image} tar cvf /backup/workdir.tar --exclude /app/workdir/.db/looker.lck --absolute-names /app/workdir/.db";
-            string cmd2 = $"docker run --rm --platform linux --volumes-from looker-container -v {backupPath}:/backup {image} tar cvf /backup/lookerfiles.tar --absolute-names /mnt/lookerfiles";
+            string cmd = $"docker run --rm --platform linux --volumes-from looker-container -v '{backupPath}:/backup' {image} tar cvf /backup/workdir.tar --exclude /app/workdir/.db/looker.lck --absolute-names /app/workdir/.db";
+            string cmd2 = $"docker run --rm --platform linux --volumes-from looker-container -v '{backupPath}:/backup' {image} tar cvf /backup/lookerfiles.tar --absolute-names /mnt/lookerfiles";
 
             // Exit codes are ignored. Success is judged only by whether the tar files exist
             // afterwards.

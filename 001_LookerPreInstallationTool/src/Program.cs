@@ -293,10 +293,11 @@ namespace LookerPreInstallationTool
                             {
                                 if (!string.IsNullOrEmpty(password))
                                 {
-                                    // Password must be set before AddDirectory, because DotNetZip
-                                    // encrypts entries with the Password in effect when they are
-                                    // added.
+                                    // Password and Encryption must be set before AddDirectory,
+                                    // because DotNetZip encrypts entries with the ones in effect
+                                    // when they are added.
                                     zip.Password = password;
+                                    zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                                 }
                                 zip.AddDirectory(outPath);
                                 zip.Comment = string.Format(Localization.StringResources.ZipFileComment, Dns.GetHostName(), lookerHostname);

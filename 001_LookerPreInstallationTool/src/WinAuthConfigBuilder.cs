@@ -97,7 +97,8 @@ namespace LookerPreInstallationTool
 
         /// <summary>
         /// Returns true only when the credential check, the database connection test and the
-        /// Kerberos file writing all succeed. errorMessage is only set for credential failures.
+        /// Kerberos file writing all succeed. errorMessage is set for credential and connection
+        /// failures.
         /// </summary>
         public bool ValidateAndExportKerberosFiles(out string errorMessage)
         {
@@ -144,9 +145,13 @@ namespace LookerPreInstallationTool
             // connect Insights DB to validate Windows Auth user
             try
             {
-                // A failure here is only detected if the call throws. If it only reports failure
-                // through its out value, execution moves on to writing the Kerberos files.
-                ValidationUtils.ValidateInsightsDbConnectionString(_windowsAuthConfig.ConnectionString!, out errorMessage);
+                // A failed connection is reported through the result and the out value, and then
+                // no Kerberos files are written.
+                if (!ValidationUtils.ValidateInsightsDbConnectionString(_windowsAuthConfig.ConnectionString!, out errorMessage))
+                {
+                    _logger.PrintAndLog($"{StringResources.WinAuthDbConnectionValidationFailedMsg} {errorMessage}");
+                    return false;
+                }
             }
             catch (Exception ex)
             {

@@ -68,7 +68,7 @@ namespace InstallerCommon.Utils
             var commands = string.Join("\n",
                 $"addent -password -p {username}@{domain.ToUpperInvariant()} -k 1 -e aes256-cts-hmac-sha1-96",
                 password,
-                $"wkt {path}",
+                $"wkt \"{path}\"",
                 "quit",
                 "");
             var result = ProcessUtils.Run("ktutil", Array.Empty<string>(), commands, KerberosEnvironment(outputPath));
