@@ -20,16 +20,9 @@ namespace LookerPreInstallationTool.Tests
         public void GoodCredentialsWriteNothingWhenTheDatabaseDoesNotAnswer()
         {
             var outputPath = TestHelpers.NewTempFolder();
-            var builder = new WinAuthConfigBuilder(TestHelpers.Logger, outputPath);
-            var result = true;
-            var errorMessage = string.Empty;
 
             // The empty domain is asked for again.
-            var printed = TestHelpers.WithConsole(new[] { "db.invalid", "insights", "", "localhost", Username, Password }, () =>
-            {
-                builder.GetAndCheckWinAuthConfigInput();
-                result = builder.ValidateAndExportKerberosFiles(out errorMessage);
-            });
+            var (result, errorMessage, printed) = AnswerAndValidate(outputPath, "db.invalid", "insights", "", "localhost", Username, Password);
 
             Assert.False(result);
             Assert.Contains(StringResources.WinAuthDbDomainValidationFailedMsg, printed);
@@ -64,20 +57,29 @@ namespace LookerPreInstallationTool.Tests
         public void WrongPasswordFailsTheCredentialCheckAndWritesNothing()
         {
             var outputPath = TestHelpers.NewTempFolder();
-            var builder = new WinAuthConfigBuilder(TestHelpers.Logger, outputPath);
-            var result = true;
-            var errorMessage = string.Empty;
 
-            TestHelpers.WithConsole(new[] { "localhost", "insights", "localhost", Username, "wrong-password" }, () =>
-            {
-                builder.GetAndCheckWinAuthConfigInput();
-                result = builder.ValidateAndExportKerberosFiles(out errorMessage);
-            });
+            var (result, errorMessage, _) = AnswerAndValidate(outputPath, "localhost", "insights", "localhost", Username, "wrong-password");
 
             Assert.False(result);
             Assert.Equal(StringResources.WinAuthUnableToValidateCredentialsMsg, errorMessage);
             Assert.Empty(Directory.GetFileSystemEntries(outputPath));
             Directory.Delete(outputPath);
+        }
+
+        /// <summary>
+        /// Answers the builder's questions with the lines, then validates and exports.
+        /// </summary>
+        private static (bool Result, string ErrorMessage, string Printed) AnswerAndValidate(string outputPath, params string[] lines)
+        {
+            var builder = new WinAuthConfigBuilder(TestHelpers.Logger, outputPath);
+            var result = true;
+            var errorMessage = string.Empty;
+            var printed = TestHelpers.WithConsole(lines, () =>
+            {
+                builder.GetAndCheckWinAuthConfigInput();
+                result = builder.ValidateAndExportKerberosFiles(out errorMessage);
+            });
+            return (result, errorMessage, printed);
         }
     }
 }
