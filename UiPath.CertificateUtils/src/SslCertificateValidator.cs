@@ -1,14 +1,15 @@
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
-
-namespace UiPath.CertificateUtils;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Extension;
+
+namespace UiPath.CertificateUtils;
 
 public static class SslCertificateValidator
 {
@@ -53,10 +54,10 @@ public static class SslCertificateValidator
         var bouncyCert = new X509CertificateParser().ReadCertificate(certificate.RawData);
         var sanList = X509ExtensionUtilities.GetSubjectAlternativeNames(bouncyCert);
 
-        // Keeps only subjectAltName entries whose type tag is 2, the dNSName form, so IP
-        // addresses, emails and URIs are ignored.
+        // Keeps only subjectAltName entries of the dNSName form, so IP addresses, emails and
+        // URIs are ignored.
         return sanList.OfType<IList>()
-            .Where(altName => (int)altName[0] == 2)
+            .Where(altName => (int)altName[0] == GeneralName.DnsName)
             .Select(altName => (string)altName[1]);
     }
 
