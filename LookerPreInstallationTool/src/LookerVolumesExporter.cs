@@ -67,21 +67,21 @@ namespace LookerPreInstallationTool
             res = RunCmdAndGetOutput("docker container inspect looker-container -f '{{ .Id }}'");
             if (string.IsNullOrEmpty(res))
             {
-                _logger.PrintAndLog($"{StringResources.LookerContainerNotExistsMsg}");
+                _logger.PrintAndLog(StringResources.LookerContainerNotExistsMsg);
                 return false;
             }
 
             res = RunCmdAndGetOutput("docker volume inspect looker_workdir -f '{{ .Name }}'");
             if (string.IsNullOrEmpty(res))
             {
-                _logger.PrintAndLog($"{StringResources.LookerVolumeWorkdirNotExistsMsg}");
+                _logger.PrintAndLog(StringResources.LookerVolumeWorkdirNotExistsMsg);
                 return false;
             }
 
             res = RunCmdAndGetOutput("docker volume inspect looker_lookerfiles -f '{{ .Name }}'");
             if (string.IsNullOrEmpty(res))
             {
-                _logger.PrintAndLog($"{StringResources.LookerVolumeLookerfilesNotExistsMsg}");
+                _logger.PrintAndLog(StringResources.LookerVolumeLookerfilesNotExistsMsg);
                 return false;
             }
 
@@ -101,9 +101,9 @@ namespace LookerPreInstallationTool
                 _logger.PrintAndLog("The container looker-container does not exist.");
                 return false;
             }
-            var osInfo = JObject.Parse(containerStatus);
-            string? image = osInfo["Image"]?.ToString();
-            string? state = osInfo["Status"]?.ToString();
+            var containerInfo = JObject.Parse(containerStatus);
+            string? image = containerInfo["Image"]?.ToString();
+            string? state = containerInfo["Status"]?.ToString();
             _logger.Log($"Image: {image}, Status: {state}", Severity.Debug);
 
             if (state == "running" && RunCmdAndGetExitCode("docker container kill looker-container") != 0)
@@ -119,13 +119,13 @@ namespace LookerPreInstallationTool
 
             // The lock file is excluded so a restore does not find a stale lock. --absolute-names
             // keeps the /app and /mnt paths in the tar.
-            string cmd = $"docker run --rm --platform linux --volumes-from looker-container -v '{backupPath}:/backup' {image} tar cvf /backup/workdir.tar --exclude /app/workdir/.db/looker.lck --absolute-names /app/workdir/.db";
-            string cmd2 = $"docker run --rm --platform linux --volumes-from looker-container -v '{backupPath}:/backup' {image} tar cvf /backup/lookerfiles.tar --absolute-names /mnt/lookerfiles";
+            string workdirBackupCmd = $"docker run --rm --platform linux --volumes-from looker-container -v '{backupPath}:/backup' {image} tar cvf /backup/workdir.tar --exclude /app/workdir/.db/looker.lck --absolute-names /app/workdir/.db";
+            string lookerfilesBackupCmd = $"docker run --rm --platform linux --volumes-from looker-container -v '{backupPath}:/backup' {image} tar cvf /backup/lookerfiles.tar --absolute-names /mnt/lookerfiles";
 
             // Exit codes are ignored. Success is judged only by whether the tar files exist
             // afterwards.
-            RunCmdAndGetExitCode(cmd);
-            RunCmdAndGetExitCode(cmd2);
+            RunCmdAndGetExitCode(workdirBackupCmd);
+            RunCmdAndGetExitCode(lookerfilesBackupCmd);
 
             // start the Looker container
             if (state == "running" && RunCmdAndGetExitCode("docker container restart looker-container") != 0)
@@ -158,8 +158,8 @@ namespace LookerPreInstallationTool
                 var res = PowershellUtils.RunPowershellCmdAndGetOutput(_powershellPath, cmd);
                 if (string.IsNullOrEmpty(res))
                 {
-                    _logger.Log($"{StringResources.LookerPassRetrieveFailedMsg}", Severity.Debug);
-                    CommandLineUtils.WriteLineInColor($"{StringResources.LookerPassRetrieveFailedMsg}", ConsoleColor.Red);
+                    _logger.Log(StringResources.LookerPassRetrieveFailedMsg, Severity.Debug);
+                    CommandLineUtils.WriteLineInColor(StringResources.LookerPassRetrieveFailedMsg, ConsoleColor.Red);
                     return false;
                 }
 
