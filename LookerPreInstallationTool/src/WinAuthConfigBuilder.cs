@@ -30,7 +30,7 @@ namespace LookerPreInstallationTool
         {
             string? input;
 
-            _logger.PrintAndLog($"{StringResources.PromptMsgWinAuthDbHostname}");
+            _logger.PrintAndLog(StringResources.PromptMsgWinAuthDbHostname);
             while (true)
             {
                 input = Utils.GetInput(_logger);
@@ -42,7 +42,7 @@ namespace LookerPreInstallationTool
                 _logger.PrintAndLog($"{StringResources.WinAuthDbHostnameValidationFailedMsg} {StringResources.PromptMsgPleaseTryAgain}");
             }
 
-            _logger.PrintAndLog($"{StringResources.PromptMsgWinAuthDbName}");
+            _logger.PrintAndLog(StringResources.PromptMsgWinAuthDbName);
             while (true)
             {
                 input = Utils.GetInput(_logger);
@@ -54,7 +54,7 @@ namespace LookerPreInstallationTool
                 _logger.PrintAndLog($"{StringResources.WinAuthDbNameValidationFailedMsg} {StringResources.PromptMsgPleaseTryAgain}");
             }
 
-            _logger.PrintAndLog($"{StringResources.PromptMsgWinAuthDbDomain}");
+            _logger.PrintAndLog(StringResources.PromptMsgWinAuthDbDomain);
             while (true)
             {
                 input = Utils.GetInput(_logger);
@@ -68,7 +68,7 @@ namespace LookerPreInstallationTool
                 _logger.PrintAndLog($"{StringResources.WinAuthDbDomainValidationFailedMsg} {StringResources.PromptMsgPleaseTryAgain}");
             }
 
-            _logger.PrintAndLog($"{StringResources.PromptMsgWinAuthDbUsername}");
+            _logger.PrintAndLog(StringResources.PromptMsgWinAuthDbUsername);
             while (true)
             {
                 input = Utils.GetInput(_logger);
@@ -80,7 +80,7 @@ namespace LookerPreInstallationTool
                 _logger.PrintAndLog($"{StringResources.WinAuthDbUsernameValidationFailedMsg} {StringResources.PromptMsgPleaseTryAgain}");
             }
 
-            _logger.PrintAndLog($"{StringResources.PromptMsgWinAuthDbPassword}");
+            _logger.PrintAndLog(StringResources.PromptMsgWinAuthDbPassword);
             while (true)
             {
                 // Read through ReadPassword, so the password is neither echoed nor written to the
@@ -121,10 +121,9 @@ namespace LookerPreInstallationTool
             }
             catch (Exception ex)
             {
-                if (ex is KerberosValidationException)
+                if (ex is KerberosValidationException kerberosException)
                 {
-                    var exceptionType = ((KerberosValidationException)ex).ExceptionType;
-                    string errMsg = exceptionType switch
+                    errorMessage = kerberosException.ExceptionType switch
                     {
                         KerberosValidationExceptionType.ConfigGenerationFailed => StringResources.WinAuthUnableToConstructKerberosConfigMsg,
                         KerberosValidationExceptionType.ValidationFailed => StringResources.WinAuthUnableToValidateCredentialsMsg,
@@ -132,7 +131,6 @@ namespace LookerPreInstallationTool
                         KerberosValidationExceptionType.KeytabValidationFailed => StringResources.WinAuthUnableToValidateKerberosKeytabMsg,
                         _ => StringResources.SomethingWentWrongMsg + " " + StringResources.CheckLogsMsg
                     };
-                    errorMessage = errMsg;
                 }
                 else
                 {
@@ -176,7 +174,7 @@ namespace LookerPreInstallationTool
             }
             catch (Exception ex)
             {
-                _logger.Log($"Failed to generate Kerberos configuration for Looker", Severity.Debug);
+                _logger.Log("Failed to generate Kerberos configuration for Looker", Severity.Debug);
                 _logger.Log($"{ex}", Severity.Debug);
                 return false;
             }
