@@ -30,7 +30,7 @@ namespace LookerPreInstallationTool
             X509Certificate2 certificate;
             while (true)
             {
-                _logger.PrintAndLog($"{StringResources.PromptMsgCertNameOrThumbprint}");
+                _logger.PrintAndLog(StringResources.PromptMsgCertNameOrThumbprint);
                 certInput = Utils.GetInput(_logger)!;
 
                 try
@@ -57,8 +57,7 @@ namespace LookerPreInstallationTool
                     _logger.PrintAndLog(errMsg);
 
                     _logger.PrintAndLog($"{StringResources.CertGetFailedMsg} {StringResources.PromptMsgRetryCertValidation} ([Y]es/[N]o)");
-                    var entered = Utils.GetBooleanInput(_logger);
-                    if (entered)
+                    if (Utils.GetBooleanInput(_logger))
                     {
                         continue;
                     }
@@ -71,7 +70,7 @@ namespace LookerPreInstallationTool
             {
                 CertificateUtils.ValidateCertificate(certificate, _hostName);
                 CertificateUtils.ExportPfxCertificate(certificate, _outputPath);
-                _logger.PrintAndLog($"{StringResources.CertValidatedAndExported}");
+                _logger.PrintAndLog(StringResources.CertValidatedAndExported);
                 return true;
             }
             catch (Exception ex)
