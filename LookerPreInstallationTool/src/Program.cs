@@ -41,10 +41,10 @@ namespace LookerPreInstallationTool
         /// Returns 0 on success and 1 on any failure. Main ignores this value, so the process exit
         /// code does not reflect it.
         /// </summary>
-        private static int ExecutePacking(PackerOptions o)
+        private static int ExecutePacking(PackerOptions options)
         {
             Console.OutputEncoding = Encoding.UTF8;
-            ICommandLineLogger logger = new CommandLineLogger(o.Verbose, "InsightsLookerPreInstallationTool");
+            ICommandLineLogger logger = new CommandLineLogger(options.Verbose, "InsightsLookerPreInstallationTool");
 
             var version = Assembly.GetCallingAssembly().GetName().Version;
             string productVersion = version == null ? DefaultProductVersion : $"{version.Major}.{version.Minor}";
@@ -56,10 +56,10 @@ namespace LookerPreInstallationTool
             // matched up. For example, 20240102030405 gives Insights_Looker_20240102030405 and
             // Insights_Lookerfiles_20240102030405.zip.
             var dateString = $"{DateTime.Now:yyyyMMddHHmmss}";
-            var outPath = Path.Combine(Path.GetTempPath(), "Insights_Looker_" + dateString);
-            // All exporters write under "insights", but the zip is built from outPath, so
+            var workPath = Path.Combine(Path.GetTempPath(), "Insights_Looker_" + dateString);
+            // All exporters write under "insights", but the zip is built from workPath, so
             // "insights" becomes the top-level folder inside the archive.
-            var outputPath = Path.Combine(outPath, "insights");
+            var outputPath = Path.Combine(workPath, "insights");
             logger.Log($"OutputPath: {outputPath}", Severity.Debug);
 
             try
@@ -142,7 +142,7 @@ namespace LookerPreInstallationTool
                 logger.PrintAndLog("");
 
 
-                // config wind auth
+                // configure Windows authentication
                 logger.PrintAndLog($"{Localization.StringResources.PromptMsgConfigWinAuth} ([Y]es/[N]o)");
                 if (Utils.GetBooleanInput(logger))
                 {
@@ -156,7 +156,7 @@ namespace LookerPreInstallationTool
 
                         if (winAuthConfigBuilder.ValidateAndExportKerberosFiles(out string errorMsg))
                         {
-                            logger.PrintAndLog($"{Localization.StringResources.WinAuthValidationSuccessMsg}");
+                            logger.PrintAndLog(Localization.StringResources.WinAuthValidationSuccessMsg);
                             break;
                         }
                         else
@@ -225,8 +225,8 @@ namespace LookerPreInstallationTool
 
                 // save the LOOKER_ENV file and looker-initialization.sh
                 FileUtils.SaveFileToPath(Path.Combine(outputPath, "LOOKER_ENV"), envContent);
-                // The embedded script bytes are decoded with Encoding.Default. On .NET 6 this is
-                // UTF-8.
+                // The embedded script bytes are decoded with Encoding.Default, which is UTF-8 on
+                // .NET Core and later.
                 FileUtils.SaveFileToPath(Path.Join(outputPath, "looker-initialization.sh"), Encoding.Default.GetString(Properties.Resources.looker_init_script));
 
                 // pack the output directory into a zip file
@@ -299,7 +299,7 @@ namespace LookerPreInstallationTool
                                     zip.Password = password;
                                     zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                                 }
-                                zip.AddDirectory(outPath);
+                                zip.AddDirectory(workPath);
                                 zip.Comment = string.Format(Localization.StringResources.ZipFileComment, Dns.GetHostName(), lookerHostname);
                                 zip.Save(input);
                             }
@@ -323,7 +323,7 @@ namespace LookerPreInstallationTool
 
                 // Only reached after a successful zip. This removes the plaintext certificate,
                 // Kerberos files, password and backups from temp.
-                Directory.Delete(outPath, true);
+                Directory.Delete(workPath, true);
             }
             catch (Exception ex)
             {
