@@ -164,9 +164,9 @@ namespace LookerPreInstallationTool
             Console.WriteLine(StringResources.PromptMsgSmtpTlsVersion ?? "");
             while (true)
             {
-                Console.WriteLine($"  [1] TLSv1_1");
-                Console.WriteLine($"  [2] TLSv1_2");
-                Console.WriteLine($"  [3] SSLv23");
+                Console.WriteLine("  [1] TLSv1_1");
+                Console.WriteLine("  [2] TLSv1_2");
+                Console.WriteLine("  [3] SSLv23");
                 Console.WriteLine($"{StringResources.PromptMsgSmtpTlsVersionSelection} [1 - 3]");
 
                 var tlsSslVersion = CommandLineUtils.ReadLineWithPrompt();
